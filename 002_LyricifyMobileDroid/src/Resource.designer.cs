@@ -1,0 +1,16 @@
+#pragma warning disable 1591
+
+[assembly: global::Android.Runtime.ResourceDesignerAttribute("Lyricify_Mobile.Droid.Resource", IsApplication=true)]
+
+namespace Lyricify_Mobile.Droid
+{
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
+	public partial class Resource
+	{
+		static Resource()
+		{
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+	}
+}
+#pragma warning restore 1591
