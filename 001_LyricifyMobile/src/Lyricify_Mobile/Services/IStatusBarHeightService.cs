@@ -1,0 +1,7 @@
+namespace Lyricify_Mobile
+{
+    public interface IStatusBarHeightService
+    {
+        float GetStatusBarHeight();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lyricify_Mobile
+{
+    public interface IUiAccessibility
+    {
+        bool IsBoldTextEnabled();
+    }
+}
