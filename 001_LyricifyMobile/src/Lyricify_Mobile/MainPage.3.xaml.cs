@@ -260,7 +260,7 @@ namespace Lyricify_Mobile
         /// </summary>
         private async Task<bool> StartWebAuthentication(bool isIosRetry = false)
         {
-            var authorizeUrl = "https://accounts.spotify.com/authorize";
+            var authorizeUrl = SpotifyUrls.Authorize.ToString();
             var scopes = new[] { Scopes.AppRemoteControl, Scopes.PlaylistModifyPrivate, Scopes.PlaylistModifyPublic, Scopes.PlaylistReadCollaborative, Scopes.PlaylistReadPrivate, Scopes.Streaming, Scopes.UgcImageUpload, Scopes.UserFollowModify, Scopes.UserFollowRead, Scopes.UserLibraryModify, Scopes.UserLibraryRead, Scopes.UserModifyPlaybackState, Scopes.UserReadCurrentlyPlaying, Scopes.UserReadEmail, Scopes.UserReadPlaybackPosition, Scopes.UserReadPlaybackState, Scopes.UserReadPrivate, Scopes.UserReadRecentlyPlayed, Scopes.UserTopRead };
 
             try
@@ -300,7 +300,7 @@ namespace Lyricify_Mobile
                 // and pressed Go.
                 EditorDebug.Text = tokenResponse.RefreshToken;
                 LabelDebug.Text = "Successfully logged in!";
-                Button_Clicked(ButtonGo, null);
+                ButtonGo_Clicked(ButtonGo, null);
                 return true;
             }
             catch (Exception ex)
@@ -405,7 +405,7 @@ namespace Lyricify_Mobile
 
                     EditorDebug.Text = tokenResponse.RefreshToken;
                     LabelDebug.Text = "Successfully logged in!";
-                    Button_Clicked(ButtonGo, null);
+                    ButtonGo_Clicked(ButtonGo, null);
 
                 }
                 catch (Exception exc)
@@ -452,7 +452,7 @@ namespace Lyricify_Mobile
                 var statusBarService = DependencyService.Get<IStatusBarVisualService>();
                 // Light icons are used when the web view grid is hidden, or when the waiting page
                 // covers it; dark icons only when the web view shows with no waiting page over it.
-                statusBarService?.UpdateStatusBarStyle((GridLoginWaitingPage.IsVisible && GridWebViewLogin.IsVisible || !GridWebViewLogin.IsVisible) ? LightBackgroundLightIcons : DarkBackgroundDarkIcons);
+                statusBarService?.UpdateStatusBarStyle((GridLoginWaitingPage.IsVisible && GridWebViewLogin.IsVisible || !GridWebViewLogin.IsVisible) ? StatusBarStyles.LightBackgroundLightIcons : StatusBarStyles.DarkBackgroundDarkIcons);
             }
         }
 

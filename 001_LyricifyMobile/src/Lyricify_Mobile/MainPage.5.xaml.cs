@@ -59,7 +59,7 @@ public partial class MainPage
         }
         else if (!string.IsNullOrEmpty(lyricify4Server is { Text: { } } ? lyricify4Server.Text : null))
         {
-            Lyrics = await Task.Run(() => LyricsParser.ParseLyrics(lyricify4Server.Text));
+            Lyrics = await Task.Run(() => Helpers.LyricifyLineHelper.GetLyricsFromRaw(lyricify4Server.Text));
         }
 
         if (Lyrics == null)

@@ -9,17 +9,12 @@ using Timer = System.Timers.Timer;
 using SpotifyAPI.Web;
 using System.Linq;
 
-using CopyableXamarinForms;
 using System.Diagnostics;
-using Lyricify_for_Spotify.LyricsHelper;
 
 using Lyricify_Mobile.Helpers.Server;
 using Lyricify_Mobile.Helpers;
-using Lyricify_for_Spotify.TokenHelper;
-using Lyricify_for_Spotify.Cache;
 using static Lyricify_Mobile.Controls.BlurredImage;
 using Lyricify_Mobile.Controls;
-using SpotifyAPI.Web.Http;
 
 #nullable enable
 
@@ -116,7 +111,7 @@ namespace Lyricify_Mobile
                     else
                     {
                         GridLoggingIn.IsVisible = false;
-                        Button_Clicked(ButtonGo, null!);
+                        ButtonGo_Clicked(ButtonGo, null!);
                     }
                 });
 
@@ -529,64 +524,10 @@ namespace Lyricify_Mobile
 
         async void LoadLyrics(bool isRefresh = false)
         {
-            // Clears the previous result first, so the check further down can tell whether this
-            // call has found lyrics.
-            App.CurrLyricsResult = null;
-
-            bool needSearch = false;
-            LyricsSource source = LyricsSource.All;
-            LyricsResult result;
-
-            if (!isRefresh)
-            {
-                // Use Cache
-                result = await SearchLyricsNew(false);
-                // Unknown sync type means nothing usable was found. In that case the displayed
-                // lyrics stay as they are.
-                if (result.SyncTypes != LyricsSyncTypes.Unknown)
-                {
-                    MainLyricsProvider.UpdateLyrics(result.Lyrics);
-                    App.CurrLyricsResult = result;
-
-                    UpdateLyricsLayoutMargin();
-                    UpdateLyricsPositionWithoutAnimation(GetCurrentLine());
-                }
-            }
-            else
-            {
-                // force search
-                needSearch = true;
-            }
-
-            // Search on Spotify
-            if (needSearch)
-            {
-                result = await SearchLyricsNew(true);
-                if (result.SyncTypes != LyricsSyncTypes.Unknown)
-                {
-                    MainLyricsProvider.UpdateLyrics(result.Lyrics);
-                    App.CurrLyricsResult = result;
-
-                    UpdateLyricsLayoutMargin();
-                    UpdateLyricsPositionWithoutAnimation(GetCurrentLine());
-                }
-            }
-            // Network lookup runs only when neither the cache nor the Spotify search produced
-            // lyrics.
-            if (App.CurrLyricsResult != null)
-            {
-                return;
-            }
-
             // Get lyrics from network
-            result = await GetLyricsResultSmart(source, isRefresh);
             try
             {
-                await UpdateLyricsNew(result);
-                App.CurrLyricsResult = result;
-
-                UpdateLyricsLayoutMargin();
-                UpdateLyricsPositionWithoutAnimation(GetCurrentLine());
+                await GetLyrics(isRefresh);
             }
             catch (Exception e) { }
         }

@@ -3,7 +3,9 @@ using System.Threading;
 using Lyricify_Mobile.Helpers.Server;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 using Xamarin.Forms.Xaml;
 
 namespace Lyricify_Mobile.Pages

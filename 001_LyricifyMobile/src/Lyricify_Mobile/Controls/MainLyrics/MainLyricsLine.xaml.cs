@@ -3,7 +3,6 @@ using Lyricify_Mobile.Helpers;
 using Newtonsoft.Json;
 using SpotifyAPI.Web;
 using System;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

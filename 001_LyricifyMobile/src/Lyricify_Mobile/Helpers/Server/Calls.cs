@@ -13,8 +13,8 @@ namespace Lyricify_Mobile.Helpers.Server
     /// </summary>
     class Calls
 	{
-		public static string ServerUrl => "https://api.songtext.example";
-		public static string ResourcesUrl => "https://res.songtext.example";
+		public static string ServerUrl => Environment.GetEnvironmentVariable("LYRICIFY_SERVER_URL") ?? "https://api.songtext.example";
+		public static string ResourcesUrl => Environment.GetEnvironmentVariable("LYRICIFY_RESOURCES_URL") ?? "https://res.songtext.example";
 		/// <summary>
 		/// One shared client is reused for all requests.
 		/// </summary>
