@@ -3,6 +3,7 @@ using Android.Content;
 using Android.OS;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Lyricify_Mobile.Droid.NavigationBarService))]
 namespace Lyricify_Mobile.Droid
 {
     public class NavigationBarService : INavigationBarService

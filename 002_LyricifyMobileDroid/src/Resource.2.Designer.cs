@@ -1,5 +1,4 @@
 namespace Lyricify_Mobile.Droid {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style","IDE0079:Remove unnecessary suppression")]
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style","IDE1006:Naming Styles")]
     [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style","RCS1036:Remove redundant empty line.")]

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Lyricify_Mobile.Droid.StatusBarHeightService))]
 namespace Lyricify_Mobile.Droid
 {
     public class StatusBarHeightService : IStatusBarHeightService
