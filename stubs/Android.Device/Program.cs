@@ -237,6 +237,10 @@ static class Program
         if (v.Scale != 1) Add("scale=" + v.Scale.ToString("0.###"));
         foreach (var property in new[] { "State", "BlurRadius" })
             if (v.GetType().GetProperty(property)?.GetValue(v) is object value && value.ToString() != "0") Add(property.ToLowerInvariant() + "=" + value);
+        static string Sides(Thickness t) => $"{t.Left:0.#},{t.Top:0.#},{t.Right:0.#},{t.Bottom:0.#}";
+        if (v is View view && view.Margin != default) Add("margin=" + Sides(view.Margin));
+        if (v is Layout layout && layout.Padding != default) Add("padding=" + Sides(layout.Padding));
+        if (v is Label label) Add("fontsize=" + label.FontSize.ToString("0.#"));
         if (!v.IsEnabled) Add("disabled");
         switch (v)
         {
