@@ -1,0 +1,184 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Lyricify.Tests;
+
+/// <summary>
+/// Jobs 1-4: the start, signing in through Spotify or with a refresh token, and the saved token and custom client.
+/// </summary>
+public class StartAndSignInTests
+{
+    public const string PremiumToken = "rt-premium-user-0001-5f8c2a";
+    private const string CustomId = "0123456789abcdef0123456789abcdef";
+    private const string CustomSecret = "fedcba9876543210fedcba9876543210";
+
+    [Fact]
+    public void StartShowsTheVersionNoticeAndMakesTheBarsTransparent()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+
+        phone.WaitFor("toast: New version 9.9.0 available");
+        var screen = phone.Screen();
+        Assert.Contains("status-color=#00000000", screen);
+        Assert.Contains("navigation-color=#00000000", screen);
+        Assert.Contains("Button ButtonLogin", screen);
+    }
+
+    [Fact]
+    public void SigningInThroughTheBrowserGivesARefreshToken()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+
+        phone.WaitFor("browser: ");
+        phone.Do("follow browser Agree as Premium Pat");
+
+        var screen = phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
+        Assert.Contains("status-icons=light", screen);
+        Assert.Matches("\"Settings\".*RefreshToken", File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+    }
+
+    [Fact]
+    public void CancellingTheBrowserLeavesTheWebViewLogin()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+
+        phone.WaitFor("browser: ");
+        phone.Do("back");
+        var screen = phone.Screen();
+        Assert.Contains("WebView WebViewLogin", screen);
+        Assert.DoesNotContain("ButtonUseInternalAuth", screen);
+        Assert.Contains("status-icons=dark", screen);
+
+        phone.Do("follow WebViewLogin Agree as Premium Pat");
+        phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
+    }
+
+    [Fact]
+    public void SigningInWithARefreshTokenShowsTheTrackAndSavesTheToken()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+
+        phone.SignIn(PremiumToken);
+
+        var screen = phone.WaitForScreen("Each one carries a borrowed light");
+        Assert.Contains("LabelTrackArtist \"Maren Quillfeather\"", screen);
+        Assert.Contains(PremiumToken, File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+    }
+
+    [Fact]
+    public void APastedClientIdSecretAndTokenBlockSignsInWithThatClient()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+
+        phone.SignIn($"ID: {CustomId}\\nSecret: {CustomSecret}\\nToken: {CustomClientToken(servers)}");
+
+        phone.Do("tap LabelThreeDot");
+        Assert.DoesNotContain("StackLayout429", phone.WaitForScreen("page PageAbout"));
+        Assert.Contains(CustomId, File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+    }
+
+    [Fact]
+    public void ACustomClientTypedInItsEditorsIsUsedForRequests()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+        var token = CustomClientToken(servers);
+
+        phone.WaitFor("browser: ");
+        phone.Do("back");
+        phone.Do("back");
+        phone.Do("type EditorClientID " + CustomId);
+        phone.Do("type EditorClientSecret " + CustomSecret);
+        phone.Do("type EditorDebug " + token);
+        phone.Do("tap ButtonGo");
+        phone.WaitForScreen("LabelTrackName");
+    }
+
+    [Fact]
+    public void SignInErrorsAreToldAndHandled()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+        phone.WaitFor("browser: ");
+        phone.Do("back");
+        phone.Do("back");
+
+        // An unknown client clears the editor.
+        phone.Do("type EditorDebug 11111111111111111111111111111111\\n22222222222222222222222222222222\\n" + PremiumToken);
+        phone.Do("tap ButtonGo");
+        phone.WaitFor("toast: Invalid client");
+        Assert.Matches("Editor EditorDebug\\s*\\n", phone.WaitForScreen("Label LabelDebug \"invalid_client"));
+
+        // Nothing playing is said so.
+        var mark = phone.Mark;
+        phone.Do("type EditorClientID x");
+        phone.Do("type EditorClientSecret x");
+        phone.Do("type EditorDebug rt-idle-user-0003-c3b6a0");
+        phone.Do("tap ButtonGo");
+        phone.WaitFor("toast: Nothing is playing", mark);
+        Assert.Contains("Button ButtonGo \"Go\"", phone.Screen());
+
+        // A refused refresh token starts the login again.
+        mark = phone.Mark;
+        phone.Do("type EditorDebug rt-unknown");
+        phone.Do("tap ButtonGo");
+        phone.WaitFor("browser: ", mark);
+    }
+
+    [Fact]
+    public void RateLimitedSignInIsRetriedAfterTheWait()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+        servers.Post("/admin/rate-limit?count=1&retry_after=2");
+
+        phone.SignIn(PremiumToken);
+
+        phone.WaitFor("toast: Too many requests, retrying in 2 seconds");
+        phone.WaitFor("toast: Set up a custom client");
+    }
+
+    [Fact]
+    public void GoCanBeCancelledAndTheTokenCleared()
+    {
+        using var servers = new Servers();
+        using var phone = new Phone(servers);
+        phone.WaitFor("browser: ");
+        phone.Do("back");
+        phone.Do("back");
+        phone.Do("type EditorDebug " + PremiumToken);
+
+        phone.Do("tap ButtonGo");
+        phone.Do("tap ButtonGo");
+        Thread.Sleep(2500);
+        var screen = phone.Screen();
+        Assert.Contains("LabelDebug \"Cancelled\"", screen);
+        Assert.DoesNotContain("GridLyricsMain", screen);
+
+        phone.Do("tap ButtonClearRefreshToken");
+        Assert.Matches("Button ButtonGo \"Go\".*disabled", phone.Screen());
+    }
+
+    /// <summary>
+    /// A refresh token of the custom client, got through the accounts server as its own sign-in would.
+    /// </summary>
+    private static string CustomClientToken(Servers servers)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var page = servers.Get($"/accounts/authorize?response_type=code&client_id={CustomId}&redirect_uri=http%3A%2F%2Flocalhost%2Fcb&scope=user-read-playback-state");
+        var code = Regex.Match(page, "code=([^\"&]+)").Groups[1].Value;
+        var request = new HttpRequestMessage(HttpMethod.Post, servers.Url + "/accounts/api/token")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = "http://localhost/cb" }),
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(CustomId + ":" + CustomSecret)));
+        var json = http.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        return Regex.Match(json, "\"refresh_token\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value;
+    }
+}
