@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 
@@ -111,6 +112,12 @@ public sealed class Phone : IDisposable
         var line = Screen().Split('\n').First(l => l.Contains(text));
         return line.Trim().Split(' ')[1];
     }
+
+    /// <summary>
+    /// The app's settings as saved in its preferences.
+    /// </summary>
+    public string SavedSettings() =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(DataDir, "shared_prefs/xamarinessentials.json"))).RootElement.GetProperty("Settings").GetString();
 
     /// <summary>
     /// Signs in as a user would with a refresh token: closes the browser and the web login that a first start opens,

@@ -37,7 +37,7 @@ public class StartAndSignInTests
 
         var screen = phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
         Assert.Contains("status-icons=light", screen);
-        Assert.Matches("\"Settings\".*RefreshToken", File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+        Assert.Matches("\"RefreshToken\":\"[^\"]+\"", phone.SavedSettings());
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class StartAndSignInTests
 
         var screen = phone.WaitForScreen("Each one carries a borrowed light");
         Assert.Contains("LabelTrackArtist \"Maren Quillfeather\"", screen);
-        Assert.Contains(PremiumToken, File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+        Assert.Contains(PremiumToken, phone.SavedSettings());
     }
 
     [Fact]
@@ -80,7 +80,7 @@ public class StartAndSignInTests
 
         phone.Do("tap LabelThreeDot");
         Assert.DoesNotContain("StackLayout429", phone.WaitForScreen("page PageAbout"));
-        Assert.Contains(CustomId, File.ReadAllText(Path.Combine(phone.DataDir, "shared_prefs/xamarinessentials.json")));
+        Assert.Contains(CustomId, phone.SavedSettings());
     }
 
     [Fact]
