@@ -71,11 +71,14 @@ namespace Lyricify_for_Spotify.LyricsHelpers
         }
 
         /// <summary>
-        /// The writers named in the credit lines of the lyrics fetched last, joined with ", "; empty when none.
+        /// The writers named in the credit lines of the lyrics fetched since the last call, joined with ", "; empty when none,
+        /// so lyrics from elsewhere never get an earlier track's writers.
         /// </summary>
         public static string GetWriters()
         {
-            var writers = (lastLyrics ?? Array.Empty<Lyrics>())
+            var fetched = lastLyrics;
+            lastLyrics = null;
+            var writers = (fetched ?? Array.Empty<Lyrics>())
                 .Select(line => CreditLine.Match(line.Text ?? string.Empty))
                 .Where(match => match.Success)
                 .SelectMany(match => match.Groups["names"].Value.Split('/', '、', ',', '，'))
