@@ -87,7 +87,9 @@ public class LyricsTests
         Play(servers, "1ServerWriterTitleGap1", 12000);
         phone.SignIn(StartAndSignInTests.PremiumToken);
 
-        var screen = phone.WaitForScreen(new Regex("\"I count them from the harbor wall\".* state=Playing"));
+        phone.WaitForScreen(new Regex("\"I count them from the harbor wall\".* state=Playing"));
+        phone.Do("wait 800");
+        var screen = phone.Screen();
         var blur = Regex.Matches(screen, "MainLyricsLine .*?blurradius=([\\d.]+)").Select(m => double.Parse(m.Groups[1].Value)).ToList();
         Assert.True(blur.Count > 4 && blur[^1] > blur[1], screen);
         Assert.Matches("ScrollView ScrollViewLyrics scroll-y=[1-9]", screen);

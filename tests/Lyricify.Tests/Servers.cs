@@ -1,5 +1,8 @@
 using System.Diagnostics;
 
+// The job tests lean on the app's timing: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lyricify.Tests;
 
 /// <summary>
