@@ -357,11 +357,11 @@ namespace Lyricify_Mobile
                     var _ex = (APITooManyRequestsException)ex;
                     timerUpdatePlaybackStateViaAPI.Stop();
                     // Stops polling during the back-off and restarts it after the wait, so no
-                    // further requests go out while the service is limiting. Only RetryAfter's
-                    // milliseconds component is added, and the interval divided by 1000 (2000 /
-                    // 1000 = 2 ms) is subtracted. With RetryAfter at 0 ms the wait is 1000 - 2 =
-                    // 998 ms; Math.Max keeps the delay from going negative.
-                    await Task.Delay((int)Math.Max(0, 1000 + _ex.RetryAfter.Milliseconds - timerUpdatePlaybackStateViaAPI.Interval / 1000));
+                    // further requests go out while the service is limiting. The whole RetryAfter
+                    // is added, and the interval divided by 1000 (2000 / 1000 = 2 ms) is
+                    // subtracted. With RetryAfter at 0 ms the wait is 1000 - 2 = 998 ms; Math.Max
+                    // keeps the delay from going negative.
+                    await Task.Delay((int)Math.Max(0, 1000 + _ex.RetryAfter.TotalMilliseconds - timerUpdatePlaybackStateViaAPI.Interval / 1000));
                     timerUpdatePlaybackStateViaAPI.Start();
                 }
             }
