@@ -125,12 +125,20 @@ public sealed class Phone : IDisposable
     /// </summary>
     public void SignIn(string refreshToken)
     {
-        WaitFor("browser: ");
-        Do("back");
-        Do("back");
+        ShowWelcome();
         Do("type EditorDebug " + refreshToken);
         Do("tap ButtonGo");
         WaitForScreen("LabelTrackName");
+    }
+
+    /// <summary>
+    /// Leaves the browser and the web login that a first start opens, for the welcome screen.
+    /// </summary>
+    public void ShowWelcome()
+    {
+        WaitFor("browser: ");
+        Do("back");
+        Do("back");
     }
 
     public void Dispose()

@@ -90,9 +90,7 @@ public class StartAndSignInTests
         using var phone = new Phone(servers);
         var token = CustomClientToken(servers);
 
-        phone.WaitFor("browser: ");
-        phone.Do("back");
-        phone.Do("back");
+        phone.ShowWelcome();
         phone.Do("type EditorClientID " + CustomId);
         phone.Do("type EditorClientSecret " + CustomSecret);
         phone.Do("type EditorDebug " + token);
@@ -105,9 +103,7 @@ public class StartAndSignInTests
     {
         using var servers = new Servers();
         using var phone = new Phone(servers);
-        phone.WaitFor("browser: ");
-        phone.Do("back");
-        phone.Do("back");
+        phone.ShowWelcome();
 
         // An unknown client clears the editor.
         phone.Do("type EditorDebug 11111111111111111111111111111111\\n22222222222222222222222222222222\\n" + PremiumToken);
@@ -149,9 +145,7 @@ public class StartAndSignInTests
     {
         using var servers = new Servers();
         using var phone = new Phone(servers);
-        phone.WaitFor("browser: ");
-        phone.Do("back");
-        phone.Do("back");
+        phone.ShowWelcome();
         phone.Do("type EditorDebug " + PremiumToken);
 
         phone.Do("tap ButtonGo");
