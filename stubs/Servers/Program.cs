@@ -1,6 +1,7 @@
 // Stand-in host for every outside server the app talks to: Spotify's accounts service and Web API, the app's own server
 // and the three lyrics providers, in one ASP.NET Core process over one data file.
-// Start: dotnet Servers.dll --urls http://127.0.0.1:PORT [--data FILE]   (default: data.json beside the dll)
+// Start: dotnet Servers.dll --urls http://127.0.0.1:PORT [--data FILE] [--tokens FILE]   (default: data.json beside the dll;
+// --tokens keeps the refresh tokens issued at sign-in across restarts)
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -23,7 +24,7 @@ builder.Services.ConfigureHttpJsonOptions(o =>
 });
 var app = builder.Build();
 
-var store = Store.Load(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data.json"));
+var store = Store.Load(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data.json"), app.Configuration["tokens"]);
 Spotify.Map(app, store);
 LyricifyServer.Map(app, store);
 Providers.Map(app, store);

@@ -62,7 +62,7 @@ public static class Spotify
                         if (code == null || !s.Codes.Remove(code, out grant) || grant.ClientId != id) return OAuthError("invalid_grant", "Invalid authorization code");
                         if (grant.RedirectUri != form["redirect_uri"]) return OAuthError("invalid_grant", "Invalid redirect URI");
                         refresh = Store.NewToken(32);
-                        s.RefreshTokens[refresh] = grant;
+                        s.Issue(refresh, grant);
                         break;
                     case "refresh_token":
                         if (refresh == null || !s.RefreshTokens.TryGetValue(refresh, out grant) || grant.ClientId != id)

@@ -1,11 +1,13 @@
 // Stand-in data for all the stand-in servers (Spotify, the app's own server, the lyrics providers): the made-up catalogue
-// read from data.json, and the in-memory state built over it (codes, tokens, each user's player).
+// read from data.json, and the in-memory state built over it (codes, tokens, each user's player); the refresh tokens
+// issued at sign-in are also kept in a file when the servers are given one.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Servers;
 
@@ -132,9 +134,13 @@ public class Store
     public readonly HashSet<string> MusixmatchTokens = new();
     public int RateLimitCount, RateLimitRetryAfter;
 
+    /// <summary>The refresh tokens issued for a code, kept in <see cref="TokensFile"/> (--tokens FILE) when one is given.</summary>
+    public Dictionary<string, Grant> Issued = new();
+    public string TokensFile;
+
     public static string NewToken(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 
-    public static Store Load(string path)
+    public static Store Load(string path, string tokensFile)
     {
         var data = JsonSerializer.Deserialize<Data>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         var s = new Store
@@ -149,6 +155,18 @@ public class Store
         var own = data.Clients.First(c => c.Own).Id;
         foreach (var u in data.Users.Where(u => u.RefreshToken != null))
             s.RefreshTokens[u.RefreshToken] = new Grant { UserId = u.Id, ClientId = own, Scope = DefaultScope };
+        s.TokensFile = tokensFile;
+        if (File.Exists(tokensFile))
+            foreach (var (token, grant) in s.Issued = JsonSerializer.Deserialize<Dictionary<string, Grant>>(File.ReadAllText(tokensFile)))
+                s.RefreshTokens[token] = grant;
         return s;
+    }
+
+    /// <summary>Makes the refresh token valid for the user, client and scope of the grant, and keeps it in the token file.</summary>
+    public void Issue(string token, Grant grant)
+    {
+        RefreshTokens[token] = Issued[token] = new Grant { UserId = grant.UserId, ClientId = grant.ClientId, Scope = grant.Scope };
+        if (TokensFile != null)
+            File.WriteAllText(TokensFile, JsonSerializer.Serialize(Issued, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault }));
     }
 }
