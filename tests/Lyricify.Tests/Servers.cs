@@ -16,10 +16,12 @@ public sealed class Servers : IDisposable
 
     public string Url { get; }
 
-    public Servers()
+    /// <param name="tokens">the file that keeps the refresh tokens issued at sign-in across restarts</param>
+    public Servers(string tokens = null)
     {
         var dll = Path.Combine(Root, "stubs/Servers/bin", Configuration, "net10.0/Servers.dll");
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:0") { RedirectStandardOutput = true, UseShellExecute = false });
+        var args = $"\"{dll}\" --urls http://127.0.0.1:0" + (tokens == null ? "" : $" --tokens \"{tokens}\"");
+        process = Process.Start(new ProcessStartInfo("dotnet", args) { RedirectStandardOutput = true, UseShellExecute = false });
         string line;
         while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Now listening on: ")) { }
         Url = line?.Substring(line.IndexOf("http")).Trim() ?? throw new InvalidOperationException("the servers did not start");

@@ -27,17 +27,32 @@ public class StartAndSignInTests
     }
 
     [Fact]
-    public void SigningInThroughTheBrowserGivesARefreshToken()
+    public void SigningInThroughTheBrowserGivesARefreshTokenThatANewStartUses()
     {
-        using var servers = new Servers();
-        using var phone = new Phone(servers);
+        var data = Directory.CreateTempSubdirectory("phone").FullName;
+        var tokens = data + ".tokens.json";
+        using (var servers = new Servers(tokens))
+        using (var phone = new Phone(servers, data))
+        {
+            phone.WaitFor("browser: ");
+            phone.Do("follow browser Agree as Premium Pat");
 
-        phone.WaitFor("browser: ");
-        phone.Do("follow browser Agree as Premium Pat");
+            var screen = phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
+            Assert.Contains("status-icons=light", screen);
+            Assert.Matches("\"RefreshToken\":\"[^\"]+\"", phone.SavedSettings());
+        }
 
-        var screen = phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
-        Assert.Contains("status-icons=light", screen);
-        Assert.Matches("\"RefreshToken\":\"[^\"]+\"", phone.SavedSettings());
+        // The servers restart too, on the same token file: the issued token still signs in.
+        using (var servers = new Servers(tokens))
+        using (var phone = new Phone(servers, data))
+        {
+            phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
+            var printed = string.Join("\n", phone.Printed());
+            Assert.DoesNotContain("browser: ", printed);
+            Assert.DoesNotContain("invalid_grant", printed);
+        }
+        Directory.Delete(data, true);
+        File.Delete(tokens);
     }
 
     [Fact]
