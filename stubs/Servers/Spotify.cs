@@ -77,15 +77,15 @@ public static class Spotify
             }
         });
 
-        // Test lever: the next N requests under /v1 answer 429.
+        // Test lever: the next N requests under /v1 answer 429, and so does every one until a set time.
         app.Use(async (ctx, next) =>
         {
             int? retryAfter = null;
             if (ctx.Request.Path.StartsWithSegments("/v1"))
                 lock (s.Sync)
-                    if (s.RateLimitCount > 0)
+                    if (s.RateLimitCount > 0 || DateTimeOffset.UtcNow < s.RateLimitUntil)
                     {
-                        s.RateLimitCount--;
+                        s.RateLimitCount = Math.Max(0, s.RateLimitCount - 1);
                         retryAfter = s.RateLimitRetryAfter;
                     }
             if (retryAfter == null)
@@ -123,9 +123,12 @@ public static class Spotify
 
         app.MapGet("/images/{name}", (string name) => name.EndsWith(".png") ? BlankImage.File() : Results.NotFound());
 
-        app.MapPost("/admin/rate-limit", (int? count, int? retry_after) =>
+        // count=N limits the next N requests (1 when neither count nor ms is given), ms=M every request for M ms.
+        app.MapPost("/admin/rate-limit", (int? count, int? retry_after, int? ms) =>
         {
-            lock (s.Sync) (s.RateLimitCount, s.RateLimitRetryAfter) = (count ?? 1, retry_after ?? 1);
+            lock (s.Sync)
+                (s.RateLimitCount, s.RateLimitRetryAfter, s.RateLimitUntil) =
+                    (count ?? (ms == null ? 1 : 0), retry_after ?? 1, DateTimeOffset.UtcNow.AddMilliseconds(ms ?? 0));
             return Results.NoContent();
         });
 

@@ -133,6 +133,7 @@ public class Store
     public readonly Dictionary<string, Grant> Codes = new(), RefreshTokens = new(), AccessTokens = new();
     public readonly HashSet<string> MusixmatchTokens = new();
     public int RateLimitCount, RateLimitRetryAfter;
+    public DateTimeOffset RateLimitUntil;
 
     /// <summary>The refresh tokens issued for a code, kept in <see cref="TokensFile"/> (--tokens FILE) when one is given.</summary>
     public Dictionary<string, Grant> Issued = new();

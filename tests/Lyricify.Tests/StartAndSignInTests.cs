@@ -153,6 +153,14 @@ public class StartAndSignInTests
 
         phone.WaitFor("toast: Too many requests, retrying in 2 seconds");
         phone.WaitFor("toast: Set up a custom client");
+
+        // A wait of a second is waited out too, so the limit is over before the attempts are.
+        using var second = new Phone(servers);
+        second.ShowWelcome();
+        second.Do("type EditorDebug " + PremiumToken);
+        servers.Post("/admin/rate-limit?ms=2500&retry_after=1");
+        second.Do("tap ButtonGo");
+        second.WaitForScreen("LabelTrackName");
     }
 
     [Fact]

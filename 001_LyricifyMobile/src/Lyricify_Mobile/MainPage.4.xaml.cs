@@ -174,8 +174,8 @@ namespace Lyricify_Mobile
                         if (apiErrorCount > 6)
                             throw;
 
-                        // A Retry-After of one second or less retries at once with no wait. Longer
-                        // waits show the delay in seconds and sleep for the full delay.
+                        // Every retry waits the full Retry-After. Only waits longer than one second
+                        // show the delay in seconds.
                         if (apiEx.RetryAfter.TotalSeconds > 1)
                         {
                             DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)apiEx.RetryAfter.TotalSeconds));
@@ -192,8 +192,8 @@ namespace Lyricify_Mobile
                                 else
                                     DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.CustomClient")));
                             }
-                            await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
                         }
+                        await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
                         apiEx = null;
                     }
                 }
@@ -235,8 +235,8 @@ namespace Lyricify_Mobile
                     catch (APITooManyRequestsException ex)
                     {
                         apiEx = ex;
-                        // Casting truncates the value here, so 1.9 seconds counts as 1 and retries
-                        // at once. The playback loop above compares the unrounded value instead.
+                        // Casting truncates the value here, so a 1.9-second wait is not shown. The
+                        // playback loop above compares the unrounded value instead.
                         if ((int)apiEx.RetryAfter.TotalSeconds > 1)
                         {
                             DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)apiEx.RetryAfter.TotalSeconds));
@@ -250,8 +250,8 @@ namespace Lyricify_Mobile
                                 else
                                     DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.CustomClient")));
                             }
-                            await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
                         }
+                        await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
                         apiEx = null;
                     }
                     catch (Exception) { break; }
