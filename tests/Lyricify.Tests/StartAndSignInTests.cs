@@ -119,6 +119,8 @@ public class StartAndSignInTests
         using var servers = new Servers();
         using var phone = new Phone(servers);
         phone.ShowWelcome();
+        // Leaving the login uncovers the welcome screen.
+        Assert.DoesNotContain("GridLoggingIn", phone.Screen());
 
         // An unknown client clears the editor.
         phone.Do("type EditorDebug 11111111111111111111111111111111\\n22222222222222222222222222222222\\n" + PremiumToken);
@@ -140,6 +142,18 @@ public class StartAndSignInTests
         phone.Do("type EditorDebug rt-unknown");
         phone.Do("tap ButtonGo");
         phone.WaitFor("browser: ", mark);
+
+        // A token request that fails once the browser is back is told, and the logging-in overlay goes.
+        phone.Do("back");
+        phone.Do("back");
+        phone.Do("type EditorClientID " + CustomId);
+        phone.Do("type EditorClientSecret " + CustomId);
+        mark = phone.Mark;
+        phone.Do("tap ButtonLogin");
+        phone.WaitFor("browser: ", mark);
+        phone.Do("follow browser Agree as Premium Pat");
+        phone.WaitFor("toast: invalid_client", mark);
+        Assert.DoesNotContain("GridLoggingIn", phone.Screen());
     }
 
     [Fact]

@@ -323,8 +323,15 @@ namespace Lyricify_Mobile
                         }
                     }
                 }
-                // Every other failure, a cancelled sign-in included, ends here with false and no
-                // message; ButtonLogin_Clicked ignores the result and only hides the waiting page.
+                // Every other failure ends here with false; ButtonLogin_Clicked ignores the result
+                // and only hides the waiting page. A cancelled sign-in leaves the web view login
+                // with no message; a failure once the browser is back (the web view grid hidden),
+                // such as the token request, is told and the logging-in overlay hidden.
+                if (!GridWebViewLogin.IsVisible)
+                {
+                    DependencyService.Get<IToast>().ShortAlert(ex.Message);
+                    GridLoggingIn.IsVisible = false;
+                }
                 return false;
             }
         }
@@ -367,11 +374,12 @@ namespace Lyricify_Mobile
 
         protected override bool OnBackButtonPressed()
         {
-            // While the web login grid is showing, the back button only hides it and consumes the
-            // press.
+            // While the web login grid is showing, the back button only hides it, with the
+            // logging-in overlay under it as the Back label does, and consumes the press.
             if (GridWebViewLogin.IsVisible)
             {
                 GridWebViewLogin.IsVisible = false;
+                GridLoggingIn.IsVisible = false;
                 return true;
             }
 
