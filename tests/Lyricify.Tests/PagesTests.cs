@@ -127,6 +127,17 @@ public class PagesTests
         Assert.Contains("\"BlurEffect\":false", saved);
         Assert.Contains("\"BoldText\":true", saved);
         Assert.Contains("\"FontSizeScale\":1.2", saved);
+        Assert.Contains("margin=25,6,55,6", screen);
+
+        // A second change scales the margins from the first, not on top of it.
+        phone.Do("tap LabelThreeDot");
+        phone.WaitForScreen("page PageAbout");
+        phone.Do("tap " + phone.NameOf("Settings"));
+        phone.WaitForScreen("page PageSettings");
+        phone.Do("type SliderFontSizeScale 1.5");
+        phone.Do("back");
+        phone.Do("back");
+        Assert.Contains("margin=25,7.5,55,7.5", phone.WaitForScreen("fontsize=46.5"));
     }
 
     [Fact]

@@ -7,9 +7,8 @@ namespace Lyricify_Mobile;
 public partial class MainPage
 {
     /// <summary>
-    /// The font size scale the shown lines were last sized with. MainLyricsLine.UpdateFontSize
-    /// multiplies its current margins by the scale, so it is only called again when the scale
-    /// has changed.
+    /// The font size scale the shown lines were last sized with, so they are only resized again
+    /// when the scale has changed.
     /// </summary>
     private double appliedFontSizeScale = SettingsHelper.Settings.FontSizeScale;
 

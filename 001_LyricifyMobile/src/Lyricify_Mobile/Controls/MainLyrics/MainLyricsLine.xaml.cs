@@ -21,6 +21,7 @@ namespace Lyricify_Mobile.Controls.MainLyrics
         }
 
         LineState lineState = LineState.Null;
+        double appliedMarginScale = 1;
 
         public static uint scrollDuration = 580;
         public static readonly int BlurAnimationDuration = 90;
@@ -99,11 +100,13 @@ namespace Lyricify_Mobile.Controls.MainLyrics
             // Raising to the power 1 leaves the scale unchanged, so the margins scale linearly
             // with the font size.
             double allMarginScale = Math.Pow(SettingsHelper.Settings.FontSizeScale, 1);
-            // Only the vertical margins scale with the font. This multiplies the current values,
-            // so each call compounds the previous scale; with scale 1.2, a top margin of 5 becomes
-            // 6, then 7.2 on the next call.
-            StackLayoutMain.Margin = new(StackLayoutMain.Margin.Left, StackLayoutMain.Margin.Top * allMarginScale, StackLayoutMain.Margin.Right, StackLayoutMain.Margin.Bottom * allMarginScale);
-            TextBlockTranslation.Margin = new(0, TextBlockTranslation.Margin.Top * allMarginScale, 0, TextBlockTranslation.Margin.Bottom * allMarginScale);
+            // Only the vertical margins scale with the font. The current values already hold the
+            // scale applied last, so they are multiplied by the change from it; with scale 1.2 and
+            // then 1.5, a top margin of 5 becomes 6, then 7.5.
+            double marginChange = allMarginScale / appliedMarginScale;
+            appliedMarginScale = allMarginScale;
+            StackLayoutMain.Margin = new(StackLayoutMain.Margin.Left, StackLayoutMain.Margin.Top * marginChange, StackLayoutMain.Margin.Right, StackLayoutMain.Margin.Bottom * marginChange);
+            TextBlockTranslation.Margin = new(0, TextBlockTranslation.Margin.Top * marginChange, 0, TextBlockTranslation.Margin.Bottom * marginChange);
         }
 
         public LineState State
