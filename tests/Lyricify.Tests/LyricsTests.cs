@@ -26,6 +26,13 @@ public class LyricsTests
         Assert.Contains("LabelTrackArtist \"Ilsa Marrowby\"", screen);
         Assert.Contains("images/", screen);
         Assert.DoesNotContain("borrowed light", phone.WaitForScreen("Copper kites above the rooftops"));
+
+        // A rate-limited poll waits the whole Retry-After (5 s) before polling again: the next track shows 8-10 s on.
+        servers.Post("/admin/rate-limit?count=1&retry_after=5");
+        Play(servers, "1ServerWriterTitleGap1");
+        Thread.Sleep(6500);
+        Assert.DoesNotContain("Lanterns on the Quay", phone.Screen());
+        phone.WaitForScreen("LabelTrackName \"Lanterns on the Quay\"");
     }
 
     [Fact]
