@@ -372,7 +372,7 @@ namespace Lyricify_Mobile
             return System.Globalization.CultureInfo.CurrentUICulture.CompareInfo.Name;
         }
 
-        private void UpdateWindowPlaybackState(CurrentlyPlayingContext playback)
+        private async void UpdateWindowPlaybackState(CurrentlyPlayingContext playback)
         {
             // Null means nothing is playing, and the last shown state stays in place.
             if (playback is null)
@@ -504,14 +504,14 @@ namespace Lyricify_Mobile
                         // A failed lyrics load is reported as a toast and tried once more. A
                         // second failure is also only reported, so the playback loop keeps
                         // running.
-                        LoadLyrics(true);
+                        await LoadLyrics(true);
                     }
                     catch (Exception ee)
                     {
                         DependencyService.Get<IToast>().ShortAlert(ee.Message);
                         try
                         {
-                            LoadLyrics(true);
+                            await LoadLyrics(true);
                         }
                         catch (Exception ee2)
                         {
@@ -522,14 +522,10 @@ namespace Lyricify_Mobile
             }
         }
 
-        async void LoadLyrics(bool isRefresh = false)
+        async Task LoadLyrics(bool isRefresh = false)
         {
             // Get lyrics from network
-            try
-            {
-                await GetLyrics(isRefresh);
-            }
-            catch (Exception e) { }
+            await GetLyrics(isRefresh);
         }
 
         private async Task ScrollViewScrollTo(double to)
