@@ -74,7 +74,7 @@ namespace Lyricify_Mobile.Helpers.Server
 
 			try
 			{
-				var result = await Client.GetStringAsync(ServerUrl + "/lyrics/get/mobile/new?username=" + username + param);
+				var result = await Client.GetStringAsync(ServerUrl + "/lyrics/get/mobile/new?username=" + Uri.EscapeDataString(username) + param);
 				return JsonConvert.DeserializeObject<LyricsSimpleGetResponse>(result);
 			}
 			catch
