@@ -153,12 +153,12 @@ namespace Lyricify_Mobile
 							// While the user scrolls manually and line 0 is out of view,
 							// auto-scroll does not pull the view back.
 							if ((line == CurrentLine && BreathingDots.IsRunning)
-								|| ((DateTime.Now - LastManualScrollTime) <= TimeSpan.FromSeconds(5) && !IsLyricsLineInView((MainLyricsLine)StackLayoutLyrics.Children[line])))
+								|| ((DateTime.Now - LastManualScrollTime) <= TimeSpan.FromSeconds(5) && !IsLyricsLineInView((MainLyricsLine)StackLayoutLyrics.Children[0])))
 							{ return; }
 							((MainLyricsLine)StackLayoutLyrics.Children[0]).State = MainLyricsLine.LineState.Played;
-							if ((Lyrics[0].StartTime - (Environment.TickCount - PlaybackState.StartTime)) > 5000)
+							if ((Lyrics[0].StartTime - (Environment.TickCount - PlaybackState.StartTime + TimelineOffset)) > 5000)
 							{
-								BreathingDots.StartTime = Environment.TickCount - PlaybackState.StartTime;
+								BreathingDots.StartTime = Environment.TickCount - PlaybackState.StartTime + TimelineOffset;
 								BreathingDots.EndTime = Lyrics[0].StartTime + (int)PullingDelay;
 								BreathingDots.Margin = new Thickness(34, 69 + CurrentLinePositionOffset, 0, 0);
 								BreathingDots.Start();
@@ -300,7 +300,7 @@ namespace Lyricify_Mobile
 				}
 				for (int i = actualLine + 5; i < StackLayoutLyrics.Children.Count; i++)
 				{
-					if (StackLayoutLyrics.Children[actualLine + 5] is not MainLyricsLine line || line.State != MainLyricsLine.LineState.Playing)
+					if (StackLayoutLyrics.Children[i] is not MainLyricsLine line || line.State != MainLyricsLine.LineState.Playing)
 						SetBlurEffect(StackLayoutLyrics.Children[i], BlurRadius[4], 0);
 				}
 				if (actualLine - 1 >= 0)

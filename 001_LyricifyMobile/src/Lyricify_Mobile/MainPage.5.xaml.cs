@@ -307,11 +307,11 @@ public partial class MainPage
                             SetBlurEffect(StackLayoutLyrics.Children[current + 4], BlurRadius[4], -1);
 
                     for (var i = current + 5; i < StackLayoutLyrics.Children.Count; i++)
-                        if (StackLayoutLyrics.Children[current + 5] is not MainLyricsLine
+                        if (StackLayoutLyrics.Children[i] is not MainLyricsLine
                             {
                                 State: MainLyricsLine.LineState.Playing
                             } ||
-                            StackLayoutLyrics.Children[current + 5] is not MainLyricsLine)
+                            StackLayoutLyrics.Children[i] is not MainLyricsLine)
                             SetBlurEffect(StackLayoutLyrics.Children[i], BlurRadius[4], 0);
 
                     CurrentLine = current;
