@@ -81,6 +81,9 @@ namespace Lyricify_Mobile.Controls
             }
             else if (current > (breathedCount * breathDuration / 2) + StartTime && breathedCount <= breathCount * 2)
             {
+                // Counted on the timer thread too, so the ticks that come while this one sleeps
+                // and before the timer stops on the main thread do not close the dots again.
+                breathedCount++;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // After the last half-cycle there is a final swell followed by a
