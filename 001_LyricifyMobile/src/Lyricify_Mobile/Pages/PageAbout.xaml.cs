@@ -42,8 +42,8 @@ namespace Lyricify_Mobile.Pages
             if (navigationBarHeight != null)
                 GridWelcome.Margin = new Thickness(0, 0, 0, (float)navigationBarHeight);
 
-            // The handler is attached to the application and never detached, so every instance of
-            // this page keeps receiving theme changes.
+            // The handler is attached to the application while the page shows: OnDisappearing
+            // detaches it, so a closed page is not kept, and OnAppearing attaches it again.
             Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
             // Runs the handler once by hand so the colours match the current theme before any
             // change is raised; the null event args are never read.
@@ -202,6 +202,11 @@ namespace Lyricify_Mobile.Pages
         {
             base.OnAppearing();
             DependencyService.Get<INavigationBarService>()?.SetNavigationBarContrast(true);
+            // Detached first, as the constructor has attached it; a theme changed while the page
+            // was hidden is applied.
+            Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
+            Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
+            Current_RequestedThemeChanged(this, null);
         }
 
         protected override void OnDisappearing()
@@ -209,6 +214,7 @@ namespace Lyricify_Mobile.Pages
             base.OnDisappearing();
             // Undoes the contrast setting turned on in the constructor and in OnAppearing.
             DependencyService.Get<INavigationBarService>()?.SetNavigationBarContrast(false);
+            Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
         }
 
         private void ContentPage_SizeChanged(object sender, EventArgs e)

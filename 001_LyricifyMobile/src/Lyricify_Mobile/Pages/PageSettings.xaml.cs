@@ -33,6 +33,8 @@ public partial class PageSettings : ContentPage
         // bar service is registered.
         if (navigationBarHeight != null) GridWelcome.Margin = new(0, 0, 0, (double)navigationBarHeight);
 
+        // Attached while the page shows: OnDisappearing detaches it, so a closed page is not kept,
+        // and OnAppearing attaches it again.
         Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
         // Applies the current theme once at construction; the handler never reads its arguments.
         Current_RequestedThemeChanged(this, null);
@@ -174,6 +176,11 @@ public partial class PageSettings : ContentPage
     {
         base.OnAppearing();
         DependencyService.Get<INavigationBarService>()?.SetNavigationBarContrast(true);
+        // Detached first, as the constructor has attached it; a theme changed while the page was
+        // hidden is applied.
+        Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
+        Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
+        Current_RequestedThemeChanged(this, null);
     }
 
     /// <summary>
@@ -184,6 +191,7 @@ public partial class PageSettings : ContentPage
     {
         base.OnDisappearing();
         DependencyService.Get<INavigationBarService>()?.SetNavigationBarContrast(false);
+        Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
         if (Application.Current.MainPage is MainPage mainPage) _ = mainPage.ApplySettings();
     }
 

@@ -32,6 +32,8 @@ public partial class PageThanks : ContentPage
         // bar service is registered.
         if (navigationBarHeight != null) GridWelcome.Margin = new(0, 0, 0, (double)navigationBarHeight);
 
+        // Attached while the page shows: OnDisappearing detaches it, so a closed page is not kept,
+        // and OnAppearing attaches it again.
         Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
 
         // Applies the current theme once at construction. The handler reads the theme from
@@ -144,6 +146,11 @@ public partial class PageThanks : ContentPage
         base.OnAppearing();
         var navigationBarService = DependencyService.Get<INavigationBarService>();
         navigationBarService?.SetNavigationBarContrast(true);
+        // Detached first, as the constructor has attached it; a theme changed while the page was
+        // hidden is applied.
+        Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
+        Application.Current.RequestedThemeChanged += Current_RequestedThemeChanged;
+        Current_RequestedThemeChanged(this, null);
     }
 
     /// <summary>
@@ -154,6 +161,7 @@ public partial class PageThanks : ContentPage
         base.OnDisappearing();
         var navigationBarService = DependencyService.Get<INavigationBarService>();
         navigationBarService?.SetNavigationBarContrast(false);
+        Application.Current.RequestedThemeChanged -= Current_RequestedThemeChanged;
     }
 
     private void ContentPage_SizeChanged(object sender, EventArgs e)
