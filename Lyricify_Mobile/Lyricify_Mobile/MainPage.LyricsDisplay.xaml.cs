@@ -94,7 +94,7 @@ namespace Lyricify_Mobile
 										// Leaves room for the dots above the next line: 54 px from
 										// the top plus DotHeight and the layout offset.
 										double ToPosition = ((MainLyricsLine)StackLayoutLyrics.Children[line + 1]).Y - 54 - DotHeight - CurrentLinePositionOffset;
-										ScrollToWithAnimation(ToPosition, 580, line + 1, line + 1, true);
+										ScrollToWithAnimation(ToPosition, ScrollDuration, line + 1, line + 1, true);
 										if (i - 1 >= 0)
 											SetBlurEffect(StackLayoutLyrics.Children[i - 1], BlurRadius[2]);
 										if (i - 2 >= 0)
@@ -108,7 +108,7 @@ namespace Lyricify_Mobile
 									BreathingDots.Margin = new Thickness(34, 69 + CurrentLinePositionOffset, 0, 0);
 									BreathingDots.Start();
 									double ToPosition = ((MainLyricsLine)StackLayoutLyrics.Children[line + 1]).Y - 54 - DotHeight - CurrentLinePositionOffset;
-									ScrollToWithAnimation(ToPosition, 580, line + 1, line + 1, true);
+									ScrollToWithAnimation(ToPosition, ScrollDuration, line + 1, line + 1, true);
 									if (i - 1 >= 0)
 										SetBlurEffect(StackLayoutLyrics.Children[i - 1], BlurRadius[2]);
 									if (i - 2 >= 0)
@@ -183,8 +183,8 @@ namespace Lyricify_Mobile
 		{
 			try
 			{
-				double currentTop = (ScrollViewLyrics).ScrollY - ((View)StackLayoutLyrics).Margin.Top;
-				double viewHeight = ((VisualElement)GridLyrics).Height;
+				double currentTop = ScrollViewLyrics.ScrollY - StackLayoutLyrics.Margin.Top;
+				double viewHeight = GridLyrics.Height;
 
 				double elementTop = uIElement.Y;
 				double elementBottom = elementTop + uIElement.Height;
@@ -201,10 +201,10 @@ namespace Lyricify_Mobile
 
 		double DotHeight { get => dotHeight; }
 		/// <summary>
-		/// Line -1 means before the first lyric: the view scrolls to line 0, and blur is then
-		/// applied as if line -1 were current.
+		/// A requested line of -1 means before the first lyric: the view scrolls to line 0, and blur
+		/// is then applied as if line -1 were current.
 		/// </summary>
-		private void ScrollLyricsUpdatePosition(int Line, bool IsScrollAnimationEnabled = true, bool IsAddBreathingDotsOffset = false)
+		private void ScrollLyricsUpdatePosition(int requestedLine, bool IsScrollAnimationEnabled = true, bool IsAddBreathingDotsOffset = false)
 		{
 			// The first automatic scroll jumps straight to its position with no animation.
 			if (firstAutoScrollFlag)
@@ -213,8 +213,8 @@ namespace Lyricify_Mobile
 				IsScrollAnimationEnabled = false;
 			}
 			bool breathingDotIsRunning = BreathingDots.IsRunning;
-			int actualLine = Line;
-			if (Line == -1) actualLine = 0;
+			int actualLine = requestedLine;
+			if (requestedLine == -1) actualLine = 0;
 			if (StackLayoutLyrics.Children.Count == 0) { return; }
 			if (StackLayoutLyrics.Children.Count <= actualLine) { return; }
 			double Y = ((ContentView)StackLayoutLyrics.Children[actualLine]).Y;
@@ -227,7 +227,7 @@ namespace Lyricify_Mobile
 			{
 				// A Y of 0 on the first scroll means layout has not finished, so the scroll is put
 				// off until positions exist.
-				if (Y == 0 && isFirstScroll && Line != 0 && Line != -1)
+				if (Y == 0 && isFirstScroll && requestedLine != 0 && requestedLine != -1)
 					return;
 				CurrentLine = actualLine;
 				isFirstScroll = false;
@@ -242,7 +242,7 @@ namespace Lyricify_Mobile
 					{
 						for (int i = 1; actualLine - i >= 0; i++)
 						{
-							TranslateTo((ContentView)StackLayoutLyrics.Children[actualLine - i], 0, 0, (uint)ScrollDuration, ScrollEase);
+							TranslateTo((ContentView)StackLayoutLyrics.Children[actualLine - i], 0, 0, ScrollDuration, ScrollEase);
 						}
 
 					}
@@ -252,14 +252,14 @@ namespace Lyricify_Mobile
 				if (IsScrollAnimationEnabled)
 				{
 					if ((DateTime.Now - LastManualScrollTime) >= TimeSpan.FromSeconds(5) || IsLyricsLineInView((MainLyricsLine)StackLayoutLyrics.Children[actualLine]))
-						ScrollToWithAnimation(ToPosition, 580, actualLine, Line);
+						ScrollToWithAnimation(ToPosition, ScrollDuration, actualLine, requestedLine);
 				}
 				else
 					ScrollViewScrollTo(ToPosition);
 
 				// For line -1 the blur is centred one slot above line 0, so line 0 gets the "next
 				// line" radius.
-				if (Line == -1)
+				if (requestedLine == -1)
 					actualLine--;
 
 				// Blur grows with distance from the current line: BlurRadius[0..4] for following
@@ -375,7 +375,7 @@ namespace Lyricify_Mobile
 		/// Scrolls at once, then gives each line a TranslationY of the scroll distance and eases it
 		/// back to 0 one line after another, so lines trail each other in a pulling effect.
 		/// </summary>
-		public async void ScrollToWithAnimation(double to, uint time = 580, int line = -1, int Line = -1, bool isbreathingDot = false)
+		public async void ScrollToWithAnimation(double to, uint time = 580, int line = -1, int requestedLine = -1, bool isbreathingDot = false)
 		{
 			// Clearing this value keeps an automatic scroll from being taken as a manual one in
 			// the 5 s checks.
@@ -384,7 +384,7 @@ namespace Lyricify_Mobile
 			{
 				bool pullingEnabled = true;
 				int pullingTime = (int)time;
-				if (line == -1 || Line == -1 || !SettingsHelper.Settings.PullingEffect)
+				if (line == -1 || requestedLine == -1 || !SettingsHelper.Settings.PullingEffect)
 					pullingEnabled = false;
 
 				double nowScroll = ScrollViewPositionY;
@@ -392,20 +392,20 @@ namespace Lyricify_Mobile
 
 				// Calculate DelayTime
 				int additionalLines = GetCurrentAdditionalLines(line);
-				int _line = line + 1;
+				int lastPulledLine = line + 1;
 				// Counts lines down to about 100 px past the visible bottom; only those are
 				// animated. The delay per line lengthens pullingTime.
-				if (Math.Abs(to - nowScroll) > 10 && Line != -1)
+				if (Math.Abs(to - nowScroll) > 10 && requestedLine != -1)
 				{
-					while (_line < StackLayoutLyrics.Children.Count)
+					while (lastPulledLine < StackLayoutLyrics.Children.Count)
 					{
-						if (StackLayoutLyrics.Children[_line] is not ContentView __line)
+						if (StackLayoutLyrics.Children[lastPulledLine] is not ContentView lineView)
 							break;
-						if (__line.Y - mainLyricsHeight - ((View)StackLayoutLyrics).Margin.Top - 100 > to)
+						if (lineView.Y - mainLyricsHeight - StackLayoutLyrics.Margin.Top - 100 > to)
 							break;
-						_line++;
+						lastPulledLine++;
 					}
-					pullingTime = (int)(time + PullingDelay * (_line - line + 1));
+					pullingTime = (int)(time + PullingDelay * (lastPulledLine - line + 1));
 				}
 
 				// When the next line comes before the pull would finish, time and delay are cut in
@@ -448,14 +448,14 @@ namespace Lyricify_Mobile
 						(MainLyricsLine)StackLayoutLyrics.Children[line - i],
 						0,
 						-DotHeight,
-						(uint)(500),
+						500,
 						Easing.CubicOut);
 				}
 
 				if (pullingEnabled)
 				{
 					// Prepare
-					for (int i = Math.Max(0, line - (isbreathingDot ? 0 : (2 + additionalLines))); i <= _line && i < StackLayoutLyrics.Children.Count; i++)
+					for (int i = Math.Max(0, line - (isbreathingDot ? 0 : (2 + additionalLines))); i <= lastPulledLine && i < StackLayoutLyrics.Children.Count; i++)
 					{
 						ContentView item = (ContentView)StackLayoutLyrics.Children[i];
 						item.TranslationY += scrollLength;
@@ -464,13 +464,13 @@ namespace Lyricify_Mobile
 					if (isbreathingDot)
 						await Task.Delay(PullingDelayTime);
 					// Animation
-					for (int i = Math.Max(0, line - (isbreathingDot ? 0 : (2 + additionalLines))); i <= _line && i < StackLayoutLyrics.Children.Count; i++)
+					for (int i = Math.Max(0, line - (isbreathingDot ? 0 : (2 + additionalLines))); i <= lastPulledLine && i < StackLayoutLyrics.Children.Count; i++)
 					{
 						TranslateTo(
 						(ContentView)StackLayoutLyrics.Children[i],
 						0,
 						0,
-						(uint)(time),
+						time,
 						ScrollEase);
 						// Lines before the first position plus the extra lines share one start,
 						// and each line after that waits one delay.
@@ -491,7 +491,7 @@ namespace Lyricify_Mobile
 					((MainLyricsLine)StackLayoutLyrics.Children[line - i]).TranslateTo(
 						0,
 						-DotHeight,
-						(uint)(500),
+						500,
 						Easing.CubicOut);
 				}
 			}
@@ -541,7 +541,7 @@ namespace Lyricify_Mobile
 
 		/// <summary>
 		/// Custom scroll curve. Below a it is a scaled power curve, and above it the normalised G.
-		/// a, m, k and n are fields set elsewhere.
+		/// a, m, k and n are the curve's constants, declared with the fields of MainPage.
 		/// </summary>
 		protected static double F(double x)
         {
