@@ -285,13 +285,11 @@ namespace Lyricify_Mobile
                 GridWebViewLogin.IsVisible = false;
                 GridLoggingIn.IsVisible = true;
 
-                string authCode = authorizationCode;
-
                 var authenticator = new OAuthClient(SpotifyClientConfig.CreateDefault());
 
                 var tokenResponse = await authenticator.RequestToken(
                   new AuthorizationCodeTokenRequest(
-                    App.ClientId, App.ClientSecret, authCode, new Uri(callbackUrl)
+                    App.ClientId, App.ClientSecret, authorizationCode, new Uri(callbackUrl)
                   )
                 );
 

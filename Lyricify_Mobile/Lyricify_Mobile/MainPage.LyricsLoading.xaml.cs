@@ -110,8 +110,7 @@ public partial class MainPage
                             search = await SearchHelper.Search(track, Searchers.Musixmatch, CompareHelper.MatchType.Low);
                             if (search is MusixmatchSearchResult musixmatch)
                             {
-                                var id = musixmatch.Id;
-                                Lyrics = await LyricsHelper.GetMusixmatchLyrics(id.ToString());
+                                Lyrics = await LyricsHelper.GetMusixmatchLyrics(musixmatch.Id.ToString());
                             }
 
                             MusixmatchHelper.StoreToken();
@@ -228,9 +227,9 @@ public partial class MainPage
             // The writer credit view is added only when there is a writer.
             if (writer != string.Empty)
             {
-                var writterUI = new MainLyricsWrittenBy(writer);
-                StackLayoutLyrics.Children.Add(writterUI);
-                writterUI.State = MainLyricsLine.LineState.Prepare;
+                var writtenByUI = new MainLyricsWrittenBy(writer);
+                StackLayoutLyrics.Children.Add(writtenByUI);
+                writtenByUI.State = MainLyricsLine.LineState.Prepare;
             }
 
             if (isRefresh)
@@ -277,8 +276,7 @@ public partial class MainPage
                         else if (StackLayoutLyrics.Children[current + 1] is not MainLyricsLine
                                  {
                                      State: MainLyricsLine.LineState.Playing
-                                 } ||
-                                 StackLayoutLyrics.Children[current + 1] is not MainLyricsLine)
+                                 })
                             SetBlurEffect(StackLayoutLyrics.Children[current + 1], BlurRadius[1], -1);
                     }
 
@@ -286,32 +284,28 @@ public partial class MainPage
                         if (StackLayoutLyrics.Children[current + 2] is not MainLyricsLine
                             {
                                 State: MainLyricsLine.LineState.Playing
-                            } ||
-                            StackLayoutLyrics.Children[current + 2] is not MainLyricsLine)
+                            })
                             SetBlurEffect(StackLayoutLyrics.Children[current + 2], BlurRadius[2], -1);
 
                     if (current + 3 < StackLayoutLyrics.Children.Count)
                         if (StackLayoutLyrics.Children[current + 3] is not MainLyricsLine
                             {
                                 State: MainLyricsLine.LineState.Playing
-                            } ||
-                            StackLayoutLyrics.Children[current + 3] is not MainLyricsLine)
+                            })
                             SetBlurEffect(StackLayoutLyrics.Children[current + 3], BlurRadius[3], -1);
 
                     if (current + 4 < StackLayoutLyrics.Children.Count)
                         if (StackLayoutLyrics.Children[current + 4] is not MainLyricsLine
                             {
                                 State: MainLyricsLine.LineState.Playing
-                            } ||
-                            StackLayoutLyrics.Children[current + 4] is not MainLyricsLine)
+                            })
                             SetBlurEffect(StackLayoutLyrics.Children[current + 4], BlurRadius[4], -1);
 
                     for (var i = current + 5; i < StackLayoutLyrics.Children.Count; i++)
                         if (StackLayoutLyrics.Children[i] is not MainLyricsLine
                             {
                                 State: MainLyricsLine.LineState.Playing
-                            } ||
-                            StackLayoutLyrics.Children[i] is not MainLyricsLine)
+                            })
                             SetBlurEffect(StackLayoutLyrics.Children[i], BlurRadius[4], 0);
 
                     CurrentLine = current;

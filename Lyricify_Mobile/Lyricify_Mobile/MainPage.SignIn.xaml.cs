@@ -154,7 +154,6 @@ namespace Lyricify_Mobile
                 SettingsHelper.Settings.CustomClientSecret = App.clientSecret;
 
                 CurrentlyPlayingContext? currentlyPlayingContext = null;
-                APITooManyRequestsException apiEx = null;
                 var apiErrorCount = 0;
                 // Retries only on rate limiting. Any other exception falls through to the outer
                 // catch. The seventh 429 in a row is rethrown.
@@ -169,16 +168,15 @@ namespace Lyricify_Mobile
                     }
                     catch (APITooManyRequestsException ex)
                     {
-                        apiEx = ex;
                         apiErrorCount++;
                         if (apiErrorCount > 6)
                             throw;
 
                         // Every retry waits the full Retry-After. Only waits longer than one second
                         // show the delay in seconds.
-                        if (apiEx.RetryAfter.TotalSeconds > 1)
+                        if (ex.RetryAfter.TotalSeconds > 1)
                         {
-                            DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)apiEx.RetryAfter.TotalSeconds));
+                            DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)ex.RetryAfter.TotalSeconds));
                             // With no custom client ID the requests use a shared client, so a
                             // second toast suggests setting up a custom client. On macOS and iOS
                             // it waits 2 seconds first so it does not overlap the first toast.
@@ -193,8 +191,7 @@ namespace Lyricify_Mobile
                                     DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.CustomClient")));
                             }
                         }
-                        await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
-                        apiEx = null;
+                        await Task.Delay((int)ex.RetryAfter.TotalMilliseconds);
                     }
                 }
 
@@ -234,12 +231,11 @@ namespace Lyricify_Mobile
                     }
                     catch (APITooManyRequestsException ex)
                     {
-                        apiEx = ex;
                         // Casting truncates the value here, so a 1.9-second wait is not shown. The
                         // playback loop above compares the unrounded value instead.
-                        if ((int)apiEx.RetryAfter.TotalSeconds > 1)
+                        if ((int)ex.RetryAfter.TotalSeconds > 1)
                         {
-                            DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)apiEx.RetryAfter.TotalSeconds));
+                            DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.RetryAfter"), (int)ex.RetryAfter.TotalSeconds));
                             if (string.IsNullOrEmpty(App.clientId))
                             {
                                 if (Device.RuntimePlatform == "macOS" || Device.RuntimePlatform == "iOS")
@@ -251,8 +247,7 @@ namespace Lyricify_Mobile
                                     DependencyService.Get<IToast>().ShortAlert(string.Format(App.StringResource("String.Message.Login.429.CustomClient")));
                             }
                         }
-                        await Task.Delay((int)apiEx.RetryAfter.TotalMilliseconds);
-                        apiEx = null;
+                        await Task.Delay((int)ex.RetryAfter.TotalMilliseconds);
                     }
                     catch (Exception) { break; }
 

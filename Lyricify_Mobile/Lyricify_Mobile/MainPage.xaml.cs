@@ -322,12 +322,11 @@ namespace Lyricify_Mobile
         {
             try
             {
-                var api = await App.SpotifyAPIClient.Player.GetCurrentPlayback(new PlayerCurrentPlaybackRequest(PlayerCurrentPlaybackRequest.AdditionalTypes.All)
+                var playback = await App.SpotifyAPIClient.Player.GetCurrentPlayback(new PlayerCurrentPlaybackRequest(PlayerCurrentPlaybackRequest.AdditionalTypes.All)
                 {
                     Market = "from_token",
                     Locale = GetLocale()
                 });
-                var playback = api;
                 PlaybackStateAPIRealTime = playback;
 
                 bool goodPlayback = false;
@@ -352,16 +351,15 @@ namespace Lyricify_Mobile
             }
             catch (Exception ex)
             {
-                if (ex is APITooManyRequestsException)
+                if (ex is APITooManyRequestsException tooManyRequests)
                 {
-                    var _ex = (APITooManyRequestsException)ex;
                     timerUpdatePlaybackStateViaAPI.Stop();
                     // Stops polling during the back-off and restarts it after the wait, so no
                     // further requests go out while the service is limiting. The whole RetryAfter
                     // is added, and the interval divided by 1000 (2000 / 1000 = 2 ms) is
                     // subtracted. With RetryAfter at 0 ms the wait is 1000 - 2 = 998 ms; Math.Max
                     // keeps the delay from going negative.
-                    await Task.Delay((int)Math.Max(0, 1000 + _ex.RetryAfter.TotalMilliseconds - timerUpdatePlaybackStateViaAPI.Interval / 1000));
+                    await Task.Delay((int)Math.Max(0, 1000 + tooManyRequests.RetryAfter.TotalMilliseconds - timerUpdatePlaybackStateViaAPI.Interval / 1000));
                     timerUpdatePlaybackStateViaAPI.Start();
                 }
             }
@@ -394,14 +392,14 @@ namespace Lyricify_Mobile
 
             if (goodPlayback)
             {
-                var acc = 0;
+                var webPlayerOffset = 0;
                 if (playback.Device != null)
                 {
                     // Devices whose name contains "Web Player" get an extra 600 ms subtracted from
                     // the derived start time.
                     if (playback.Device.Name.Contains("Web Player"))
                     {
-                        acc = 600;
+                        webPlayerOffset = 600;
                     }
                     PlaybackState.IsPlaying = playback.IsPlaying;
                     PlaybackState.IsShuffle = playback.ShuffleState;
@@ -421,9 +419,9 @@ namespace Lyricify_Mobile
                     // zero. Example: TickCount 50,000, progress 12,000 ms and a 600 ms web player
                     // adjustment give a start of 37,400. It is only rewritten when it drifts more
                     // than 500 ms, so small jitter between polls does not make the lyrics jump.
-                    if (Math.Abs((PlaybackState.StartTime) - (Environment.TickCount - playback.ProgressMs - acc)) > 500)
+                    if (Math.Abs((PlaybackState.StartTime) - (Environment.TickCount - playback.ProgressMs - webPlayerOffset)) > 500)
                     {
-                        PlaybackState.StartTime = Environment.TickCount - playback.ProgressMs - acc;
+                        PlaybackState.StartTime = Environment.TickCount - playback.ProgressMs - webPlayerOffset;
                     }
                     var item = (FullTrack)playback.Item;
                     PlaybackState.Id = item.Id;
