@@ -42,9 +42,9 @@ namespace Lyricify_Mobile.Droid
 
             var displayMetrics = context.Resources.DisplayMetrics;
             // 160 dpi is the baseline for density 1.0, so density 2.75 gives 440.
-            float px = displayMetrics.Density * 160;
+            float dpi = displayMetrics.Density * 160;
 
-            return px;
+            return dpi;
         }
 
         public float GetScreenScale()

@@ -29,9 +29,9 @@ namespace Lyricify_Mobile.Droid
             Context context = Xamarin.Essentials.Platform.CurrentActivity ?? Android.App.Application.Context;
 
             var displayMetrics = context.Resources.DisplayMetrics;
-            float px = displayMetrics.Density * 160;
+            float dpi = displayMetrics.Density * 160;
 
-            return px;
+            return dpi;
         }
 
         public float GetScreenScale()

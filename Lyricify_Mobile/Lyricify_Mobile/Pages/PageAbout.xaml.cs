@@ -140,7 +140,7 @@ namespace Lyricify_Mobile.Pages
                 GridTitleBlurCover.Opacity = Application.Current.RequestedTheme == OSAppTheme.Dark ? 0.08 : 0.02;
             }
 
-            var height = DependencyService.Get<IStatusBarVisualService>()?.UpdateStatusBarStyle(Application.Current.RequestedTheme == OSAppTheme.Dark ? IStatusBarVisualService.StatusBarStyles.Dark : IStatusBarVisualService.StatusBarStyles.Light);
+            DependencyService.Get<IStatusBarVisualService>()?.UpdateStatusBarStyle(Application.Current.RequestedTheme == OSAppTheme.Dark ? IStatusBarVisualService.StatusBarStyles.Dark : IStatusBarVisualService.StatusBarStyles.Light);
         }
 
         private async void TapGestureRecognizer_GitHub_Tapped(object sender, EventArgs e)
@@ -193,7 +193,7 @@ namespace Lyricify_Mobile.Pages
         {
             // The status bar is set back to the light style before closing, whatever theme is
             // active.
-            var height = DependencyService.Get<IStatusBarVisualService>()?.UpdateStatusBarStyle(IStatusBarVisualService.StatusBarStyles.Light);
+            DependencyService.Get<IStatusBarVisualService>()?.UpdateStatusBarStyle(IStatusBarVisualService.StatusBarStyles.Light);
 
             await Navigation.PopModalAsync();
         }
@@ -219,10 +219,10 @@ namespace Lyricify_Mobile.Pages
 
         private void ContentPage_SizeChanged(object sender, EventArgs e)
         {
-            var statusBarHeight = DependencyService.Get<IStatusBarHeightService>();
-            if (statusBarHeight != null)
+            var statusBarHeightService = DependencyService.Get<IStatusBarHeightService>();
+            if (statusBarHeightService != null)
             {
-                var height = statusBarHeight.GetStatusBarHeight();
+                var height = statusBarHeightService.GetStatusBarHeight();
                 // The top margin is the status bar height plus 10 but never under 15; with a
                 // height of 24 it is 34, with 0 it is 15.
                 RootStackLayout.Margin = new Thickness(0, Math.Max(height + 10, 15), 0, 15);

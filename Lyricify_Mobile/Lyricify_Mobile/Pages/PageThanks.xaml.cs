@@ -169,10 +169,10 @@ public partial class PageThanks : ContentPage
         var statusBarHeightService = DependencyService.Get<IStatusBarHeightService>();
         if (statusBarHeightService != null)
         {
-            var clearanceServerNotice = (float)statusBarHeightService.GetStatusBarHeight();
+            var statusBarHeight = statusBarHeightService.GetStatusBarHeight();
             // Keeps the title clear of the status bar with a floor of 15. A 24-unit status bar
             // gives a top margin of 34, and a zero height gives 15.
-            RootStackLayout.Margin = new(0, Math.Max(clearanceServerNotice + 10, 15), 0, 15);
+            RootStackLayout.Margin = new(0, Math.Max(statusBarHeight + 10, 15), 0, 15);
         }
     }
 }

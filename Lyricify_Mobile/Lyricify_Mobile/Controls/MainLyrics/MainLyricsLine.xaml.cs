@@ -191,9 +191,7 @@ namespace Lyricify_Mobile.Controls.MainLyrics
             {
                 try
                 {
-                    // The start time is cast to long, so any fractional part is dropped before the
-                    // seek request is sent.
-                    App.SpotifyAPIClient.Player.SeekTo(new PlayerSeekToRequest((long)Lyrics.StartTime)).GetAwaiter().GetResult();
+                    App.SpotifyAPIClient.Player.SeekTo(new PlayerSeekToRequest(Lyrics.StartTime)).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {

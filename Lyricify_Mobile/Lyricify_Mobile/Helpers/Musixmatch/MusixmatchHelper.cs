@@ -7,7 +7,7 @@ namespace Lyricify_Mobile.Helpers.Musixmatch
 {
     static class MusixmatchHelper
 	{
-		private static string ApiKey { get; set; }
+		private static string LastStoredToken { get; set; }
 
 		/// <summary>
 		/// A stored token is applied only when the provider holds none. The literal text "null"
@@ -35,12 +35,12 @@ namespace Lyricify_Mobile.Helpers.Musixmatch
 			{
 				var newToken = MusixmatchApi.GetUserToken();
 
-				// ApiKey caches the last written token, so preferences are written only when it
-				// changes.
-				if (ApiKey != newToken)
+				// LastStoredToken caches the last written token, so preferences are written only
+				// when it changes.
+				if (LastStoredToken != newToken)
 				{
 					App.UserPreferences.SetString("musixmatch_token", newToken);
-					ApiKey = newToken;
+					LastStoredToken = newToken;
 				}
 			}
 			catch { }
