@@ -1,6 +1,6 @@
 // Stand-in for the Android phone: starts the head's [Activity(MainLauncher = true)] on its main thread, then reads the
-// user's input from stdin, one command a line, and prints what happens on stdout, one line each (see "The phone" in
-// shared/DESIGN.md): screen, tap, type, swipe, scroll, follow, back, rotate, wait, quit.
+// user's input from stdin, one command a line, and prints what happens on stdout, one line each (the phone's commands in
+// the README): screen, tap, type, swipe, scroll, follow, back, rotate, wait, quit.
 using System;
 using System.Collections.Generic;
 using System.IO;

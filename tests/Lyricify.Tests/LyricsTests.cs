@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Lyricify.Tests;
 
 /// <summary>
-/// Jobs 5-8 and 10: now playing, the lyrics of each source, the synced display, seeking by tap and manual scrolling.
+/// Now playing, the lyrics of each source, the synced display, seeking by tap and manual scrolling.
 /// </summary>
 public class LyricsTests
 {

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Lyricify.Tests;
 
 /// <summary>
-/// Job 9 and jobs 11-15: playback controls, the About, Thanks and Settings pages, settings across starts and the
+/// Playback controls, the About, Thanks and Settings pages, settings across starts and the
 /// Android services.
 /// </summary>
 public class PagesTests

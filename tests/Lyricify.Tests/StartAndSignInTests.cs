@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Lyricify.Tests;
 
 /// <summary>
-/// Jobs 1-4: the start, signing in through Spotify or with a refresh token, and the saved token and custom client.
+/// The start, signing in through Spotify or with a refresh token, and the saved token and custom client.
 /// </summary>
 public class StartAndSignInTests
 {
